@@ -1,0 +1,20 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows.Data;
+
+namespace Util.Shared.WPF
+{
+	public class ValueConverterGroup : List<IValueConverter>, IValueConverter
+	{
+		public object Convert (object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+		{
+			return this.Aggregate (value, (current, converter) => converter.Convert (current, targetType, parameter, culture));
+		}
+
+		public object ConvertBack (object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+		{
+			return Enumerable.Reverse (this).Aggregate (value, (current, converter) => converter.ConvertBack (current, targetType, parameter, culture));
+		}
+	}
+}
