@@ -85,7 +85,7 @@ namespace Util.Shared
             return obj;
         }
 
-        public static T NotNull<T>(T obj) where T : class
+        public static T NotNull<T>(this T obj) where T : class
         {
             return NotNullArg(obj, "argument");
         }
@@ -134,7 +134,7 @@ namespace Util.Shared
             return objs;
         }
 
-        public static T NotNullRef<T>(T obj) where T : class
+        public static T NotNullRef<T>(this T obj) where T : class
         {
             if (obj == null)
             {
