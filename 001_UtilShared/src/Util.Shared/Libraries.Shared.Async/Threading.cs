@@ -62,6 +62,7 @@ namespace Util.Shared.Async
 				disposed = true;
 				WakeUpDispatcher();
 				semaphore.Dispose();
+				Monitor.PulseAll(Lock);
 				if (!processPendingEvents) {
 					toDispatch.Clear();
 				}
