@@ -23,6 +23,34 @@ namespace Util.Shared.WPF.Tests
 		}
 
 		[Fact]
+		public void RelayCommandWithoutCanExecuteAlwaysRuns()
+		{
+			var runs = 0;
+			var command = new RelayCommand(() => runs++);
+
+			Assert.True(command.CanExecute(null));
+			command.Execute();
+			Assert.Equal(1, runs);
+		}
+
+		[Fact]
+		public void CheckExecutableRaisesOnlyOnChange()
+		{
+			var allowed = false;
+			var changes = 0;
+			var command = new RelayCommand(() => { }, () => allowed);
+			command.CanExecuteChanged += (sender, args) => changes++;
+
+			command.CheckExecutable();
+			allowed = true;
+			command.CheckExecutable();
+			command.CheckExecutable();
+
+			Assert.Equal(1, changes);
+			Assert.True(command.Executable);
+		}
+
+		[Fact]
 		public void ObservableCommandFollowsObservable()
 		{
 			var value = new ObservableValue<bool>(false);
@@ -38,6 +66,21 @@ namespace Util.Shared.WPF.Tests
 			command.Execute();
 			Assert.Equal(1, runs);
 			Assert.Throws<InvalidOperationException>(() => reversed.Execute());
+		}
+
+		[Fact]
+		public void ObservableCommandStopsFollowingAfterDispose()
+		{
+			var value = new ObservableValue<bool>(false);
+			var changes = 0;
+			var command = new ObservableCommand(() => { }, value.Public);
+			command.CanExecuteChanged += (sender, args) => changes++;
+
+			value.Value = true;
+			command.Dispose();
+			value.Value = false;
+
+			Assert.Equal(1, changes);
 		}
 	}
 }
