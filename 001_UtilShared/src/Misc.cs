@@ -352,7 +352,7 @@ namespace Util.Shared
 
             public int GetHashCode(T obj)
             {
-                return identitySelector(obj).GetHashCode();
+                return identitySelector(obj)?.GetHashCode() ?? 0;
             }
         }
     }

@@ -17,7 +17,7 @@ namespace Util.Shared
             }
 
             string[] dependencies;
-            if (DependencyProperties.TryGetValue(propertyName, out dependencies))
+            if (propertyName != null && DependencyProperties.TryGetValue(propertyName, out dependencies))
             {
                 foreach (var dependency in dependencies)
                 {

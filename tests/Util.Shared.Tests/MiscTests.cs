@@ -83,6 +83,7 @@ namespace Util.Shared.Tests
             var words = new[] { "ab", "cd", "e", "fgh", "i" };
 
             Assert.Equal(new[] { "ab", "e", "fgh" }, Misc.DistinctBy(words, x => x.Length));
+            Assert.Equal(new[] { "ab", "c" }, Misc.DistinctBy(new[] { "ab", "c", "d" }, x => x.Length > 1 ? x : null));
 
             var comparer = Misc.CompareBy<string, int>(x => x.Length);
             Assert.True(comparer.Equals("ab", "cd"));

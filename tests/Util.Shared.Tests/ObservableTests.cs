@@ -24,6 +24,8 @@ namespace Util.Shared.Tests
             public int Area => Width * Width;
 
             public bool SetWidth(int value) => SetField(ref width, value, nameof(Width));
+
+            public void RaiseAll() => OnPropertyChanged(null);
         }
 
         [Fact]
@@ -36,8 +38,9 @@ namespace Util.Shared.Tests
             model.Width = 3;
             Assert.False(model.SetWidth(3));
             Assert.True(model.SetWidth(4));
+            model.RaiseAll();
 
-            Assert.Equal(new[] { "Width", "Area", "Width", "Area" }, names);
+            Assert.Equal(new[] { "Width", "Area", "Width", "Area", null }, names);
         }
 
         [Fact]

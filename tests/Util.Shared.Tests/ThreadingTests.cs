@@ -85,6 +85,22 @@ namespace Util.Shared.Tests
         }
 
         [Fact]
+        public async Task DisposeRightAfterTheLastActionEndsTheLoopQuietly()
+        {
+            await Task.Run(() =>
+            {
+                for (var i = 0; i < 300000; i++)
+                {
+                    var ran = new ManualResetEventSlim();
+                    var other = new AsyncDispatcher(unhandled.Enqueue);
+                    other.Dispatch(ran.Set);
+                    ran.Wait();
+                    other.Dispose();
+                }
+            });
+        }
+
+        [Fact]
         public async Task DisposeWithoutPendingEventsDropsThemAndInterruptsWaiters()
         {
             var gate = new ManualResetEventSlim();

@@ -36,7 +36,11 @@ namespace Util.Shared.Async
 
 				if (nextAction == null) {
 					if (disposed) return;
-					await semaphore.WaitAsync();
+					try {
+						await semaphore.WaitAsync();
+					} catch (ObjectDisposedException) {
+						// Dispose ran after the check above; the loop handles what is left and returns
+					}
 				} else {
 					try {
 						nextAction();
