@@ -92,7 +92,7 @@ namespace Util.Shared
 
         public static void NotNull(params object[] objs)
         {
-            NotNull<object>((object)objs);
+            NotNull<object>(objs);
 
             foreach (var obj in objs)
             {
@@ -314,8 +314,8 @@ namespace Util.Shared
                 return;
             }
 
-            int index = @this.Count;
-            for (var i = 1; i < index; i++)
+            int count = @this.Count;
+            for (var i = 1; i < count; i++)
             {
                 if (@this[i].CompareTo(item) >= 0)
                 {

@@ -26,9 +26,9 @@ namespace Util.Shared.WPF
 
 		public bool CanExecute (object parameter)
 		{
-			bool tmp = observable.Value ^ reversed;
-			SetExecutable (tmp);
-			return tmp;
+			bool executable = observable.Value ^ reversed;
+			SetExecutable (executable);
+			return executable;
 		}
 		private void SetExecutable(bool value)
 		{

@@ -15,14 +15,14 @@ namespace Util.Shared.WPF
 			string paramStr = (string)parameter;
 			if (val) {
 				if (string.IsNullOrEmpty(paramStr)) return 1;
-				int a = paramStr.IndexOf('|');
-				return a == -1 
+				int separator = paramStr.IndexOf('|');
+				return separator == -1 
 					? double.Parse(paramStr, CultureInfo.InvariantCulture) 
-					: double.Parse(paramStr.Substring(0, a), CultureInfo.InvariantCulture);
+					: double.Parse(paramStr.Substring(0, separator), CultureInfo.InvariantCulture);
 			} else {
 				if (string.IsNullOrEmpty(paramStr)) return 0;
-				int a = paramStr.IndexOf('|');
-				return a == -1 ? 0 : double.Parse(paramStr.Substring(a + 1), CultureInfo.InvariantCulture);
+				int separator = paramStr.IndexOf('|');
+				return separator == -1 ? 0 : double.Parse(paramStr.Substring(separator + 1), CultureInfo.InvariantCulture);
 			}
 		}
 
